@@ -175,7 +175,7 @@ namespace SyteTro
             {
                 SetBusy(true, "Установка сетевых драйверов из WiFi_Drivers...");
                 // The legacy installers run on a worker thread so the UI stays responsive.
-                await System.Threading.Tasks.Task.Run(RunOfflineWifiLegacyInstallers);
+                await System.Threading.Tasks.Task.Run(InstallOfflineDriverFiles);
                 await RunFullScanAsync(false);
                 ShowResultBanner("Офлайн-установка Wi-Fi / LAN драйверов завершена.", false);
             }

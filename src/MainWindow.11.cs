@@ -64,6 +64,55 @@ namespace SyteTro
             if (DriverEngine.DeleteBackup(cap, AppendLog)) { RefreshBackupsUi(); ShowResultBanner("Бэкап удалён.", false); }
         }
 
+        /// <summary>
+        /// One row per backup, newest first, with open, restore and delete buttons; a backup of
+        /// this PC is drawn with the bronze outline.
+        /// </summary>
+        private void RefreshBackupsUi()
+        {
+            _backups = DriverEngine.ListBackups(_scan?.Passport);
+            SetNavBadge(_badgeBackups, _backups.Count > 0 ? _backups.Count.ToString() : "", null);
+            _backupListPanel.Children.Clear();
+            if (_backups.Count == 0)
+            {
+                _backupListPanel.Children.Add(new TextBlock { Text = "Бэкапов пока нет — нажмите «Снять полный бэкап».", Foreground = B(ColTextDim), FontSize = 11.5, Margin = new Thickness(6, 8, 6, 8), TextWrapping = TextWrapping.Wrap });
+                return;
+            }
+            foreach (BackupRecord rec in _backups)
+            {
+                // Copied to a local so each row's buttons keep their own record.
+                BackupRecord cap = rec;
+                Border row = new Border { Background = B(cap.MatchesCurrentPc ? ColWhite : ColRowBg), BorderBrush = B(cap.MatchesCurrentPc ? ColBronzeLine : ColHairline), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(9), Padding = new Thickness(10, 7, 9, 7), Margin = new Thickness(0, 0, 0, 6) };
+                Grid g = new Grid();
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                StackPanel left = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+                string title = ((cap.Manufacturer ?? "") + " " + (cap.Model ?? "")).Trim();
+                left.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(title) ? cap.FolderName : title, FontSize = 11.8, FontWeight = FontWeights.SemiBold, Foreground = B(ColInk), TextTrimming = TextTrimming.CharacterEllipsis });
+                left.Children.Add(new TextBlock { Text = $"{cap.CreatedAt} · {cap.InfCount} драйв. · {cap.WifiProfileCount} Wi-Fi · {cap.TotalBytes/1024.0/1024.0:0.0} МБ" + (cap.MatchesCurrentPc ? " · этот ПК" : ""), FontSize = 10.2, Foreground = B(ColTextMuted), TextTrimming = TextTrimming.CharacterEllipsis });
+                g.Children.Add(left);
+                StackPanel right = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+                Button open = MakeAluminumButton(IcoFolder, "", 26, 7);
+                open.ToolTip = "Открыть папку бэкапа";
+                open.Margin = new Thickness(0, 0, 5, 0);
+                open.Click += (s, e) => BackupOpenFolder_Click(cap);
+                right.Children.Add(open);
+                Button restore = MakeGraphiteButton(IcoRefresh, "Восстановить", 26, 7, out TextBlock _);
+                restore.Margin = new Thickness(0, 0, 5, 0);
+                restore.Click += (s, e) => BackupRestoreThis_Click(cap);
+                right.Children.Add(restore);
+                Button del = MakeAluminumButton(IcoTrash, "", 26, 7);
+                del.ToolTip = "Удалить бэкап";
+                del.Foreground = B(ColLedRed);
+                del.Click += (s, e) => BackupDeleteThis_Click(cap);
+                right.Children.Add(del);
+                Grid.SetColumn(right, 1);
+                g.Children.Add(right);
+                row.Child = g;
+                _backupListPanel.Children.Add(row);
+            }
+        }
+
         private async Task ImportRouterSubscriptionAsync()
         {
             if (_isBusyNow) return;
@@ -140,7 +189,24 @@ namespace SyteTro
             Close();
         }
 
-        private async void FadeOutBanner(string text, bool isError)
+        /// <summary>
+        /// Renders the window's content at 96 dpi into a PNG file; a window not laid out yet has no
+        /// size and writes nothing.
+        /// </summary>
+        private void RenderWindowPng(string path)
+        {
+            FrameworkElement root = (FrameworkElement)Content;
+            int w = (int)Math.Ceiling(root.ActualWidth);
+            int h = (int)Math.Ceiling(root.ActualHeight);
+            if (w <= 0 || h <= 0) return;
+            var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            bmp.Render(root);
+            var png = new System.Windows.Media.Imaging.PngBitmapEncoder();
+            png.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
+            using (FileStream fs = File.Create(path)) png.Save(fs);
+        }
+
+        private async void ShowResultBanner(string text, bool isError)
         {
             // Each call takes a new generation number, so an older banner's timer that ends later
             // cannot hide a newer message.
@@ -156,6 +222,50 @@ namespace SyteTro
             // The banner hides only if no newer banner has been shown and no operation has
             // started, since a busy state reuses the same banner.
             if (gen == _bannerGen && !_isBusyNow && _activityBanner != null) _activityBanner.Visibility = System.Windows.Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Busy: the banner shows the title with a bronze LED and a running bar, and cannot be
+        /// closed. Not busy: the banner and its bar are hidden until the next result banner.
+        /// </summary>
+        private void SetBusy(bool busy, string title = null)
+        {
+            _isBusyNow = busy;
+            if (!busy)
+            {
+                _globalProgress.Visibility = System.Windows.Visibility.Collapsed;
+                _activityBanner.Visibility = System.Windows.Visibility.Collapsed;
+                return;
+            }
+            _activityBanner.Visibility = System.Windows.Visibility.Visible;
+            _bannerLed.Fill = B(ColBronze);
+            _globalProgress.Visibility = System.Windows.Visibility.Visible;
+            _globalProgress.IsIndeterminate = true;
+            _lblProgressPct.Visibility = System.Windows.Visibility.Visible;
+            _lblProgressPct.Text = "•••";
+            _btnBannerClose.Visibility = System.Windows.Visibility.Collapsed;
+            if (!string.IsNullOrEmpty(title))
+            {
+                _lblProgressTitle.Text = title;
+                _lblLastLog.Text = title;
+            }
+        }
+
+        /// <summary>
+        /// Engines call this from worker threads, so the line is first handed to the UI thread;
+        /// it goes into the log drawer with the time and into the status strip.
+        /// </summary>
+        private void AppendLog(string msg)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => AppendLog(msg)));
+                return;
+            }
+            if (string.IsNullOrEmpty(msg)) return;
+            _txtLog.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + msg + Environment.NewLine);
+            _txtLog.ScrollToEnd();
+            _lblLastLog.Text = msg;
         }
     }
 }

@@ -18,56 +18,6 @@ namespace SyteTro
 {
     public partial class MainWindow : Window
     {
-        // ── Aura DriverMaster кварцитная палитра ────────────────────
-        private const string ColWhite        = "#FFFFFF";
-        private const string ColRowHover     = "#EFECE7";
-        private const string ColBorder       = "#CFCAC2";
-        private const string ColHairline     = "#E6E2DC";
-        private const string ColInk          = "#161514";
-        private const string ColTextMuted    = "#625E57";
-        private const string ColTextDim      = "#8C877F";
-        private const string ColBronze       = "#9C6D3B";
-        private const string ColBronzeDark   = "#7E552A";
-        private const string ColBronzeSoft   = "#F7EFE5";
-        private const string ColBronzeLine   = "#D7B996";
-
-        // ── Пути SVG иконок ───────────────────────────────────
-        private const string IcoRadar  = "M12,2 A10,10 0 1,0 22,12 M12,6 A6,6 0 1,0 18,12 M12,12 L19,5 M12,12 m-1.5,0 a1.5,1.5 0 1,0 3,0 a1.5,1.5 0 1,0 -3,0";
-        private const string IcoWifi   = "M5,12.55 A11,11 0 0,1 19,12.55 M8.5,16.1 A6,6 0 0,1 15.5,16.1 M12,20 H12.01";
-        private const string IcoShield = "M12,3 L20,6 V12 C20,16.5 16.5,20 12,21.5 C7.5,20 4,16.5 4,12 V6 Z";
-        private const string IcoBolt   = "M13,2 L4,14 H12 L11,22 L20,10 H12 Z";
-        private const string IcoWrench = "M14.7,6.3 A4.5,4.5 0 0,0 8.3,12.7 L3.5,17.5 A1.5,1.5 0 0,0 5.6,19.6 L10.4,14.8 A4.5,4.5 0 0,0 16.8,8.4 L14,11.2 L12,9.2 Z";
-
-        // ── Элементы управления верхним титульным баром ──
-        private TextBlock _lblTopPcShort;
-        private System.Windows.Shapes.Ellipse _dotNetOnline;
-        private TextBlock _lblNetOnline;
-
-        // ── Элементы управления вертикальным левым сайдбаром ──
-        private readonly System.Collections.Generic.List<Button> _navItems;
-        private readonly System.Collections.Generic.List<Border> _navActiveBars;
-        private TextBlock _badgeDrivers;
-        private TextBlock _badgeComponents;
-        private TextBlock _badgeWifi;
-        private TextBlock _badgeBackups;
-        private System.Windows.Shapes.Ellipse _dotSideGpn;
-        private TextBlock _lblSideGpnStatus;
-        private Button _btnSideGpn;
-        private TextBlock _lblSideGpnBtn;
-        private TextBlock _lblSideCache;
-
-        // ── Баннер активности с прогрессом ──
-        private FrameworkElement _activityBanner;
-        private System.Windows.Shapes.Ellipse _bannerLed;
-        private TextBlock _lblProgressTitle;
-        private TextBlock _lblProgressPct;
-        private Button _btnBannerClose;
-        private ProgressBar _globalProgress;
-
-        // Кисти фона заголовка и сайдбара
-        private readonly System.Windows.Media.Brush _brushedHeader;
-        private readonly System.Windows.Media.Brush _brushedSidebar;
-
         // ══════════════════════════════════════════════════════════════════════
 // Регион: Элементы строительства верхней панели и левого навигатора
 // ══════════════════════════════════════════════════════════════════════
@@ -265,11 +215,11 @@ _btnSideGpn = MakeGraphiteButton(IcoBolt, "Включить GPN", 29, 7, out _lb
 _btnSideGpn.FontSize = 11;
 _btnSideGpn.HorizontalAlignment = HorizontalAlignment.Stretch;
 _btnSideGpn.ToolTip = "Быстрое подключение Aura GPN для скачивания драйверов NVIDIA/AMD/Intel";
-// The handler is async void; ExecuteGpnCriticalDownloadChain is awaited so that the UI thread
+// The handler is async void; EnableHardwareGpnNativeAsync is awaited so that the UI thread
 // stays free while the download chain runs.
 _btnSideGpn.Click += async (s, e) =>
 {
-await ExecuteGpnCriticalDownloadChain();
+await EnableHardwareGpnNativeAsync();
 };
 gpnMiniStack.Children.Add(_btnSideGpn);
 gpnMiniCardBorder.Child = gpnMiniStack;

@@ -113,26 +113,12 @@ namespace SyteTro
             // column.
             _btnUpdateAll.MinWidth = 172;
             _btnUpdateAll.Margin = new Thickness(0, 0, 0, 6);
-            _btnUpdateAll.Click += async (s, e) => 
-            {
-                // Only devices that report an available update are taken; with none, the click
-                // does nothing, so no backup prompt or restore point is triggered on an empty
-                // list.
-                var devSr = DevicesWithAvailableUpdate();
-                if (devSr.Count == 0) return;
-                // When auto-backup is on, the whole batch is abandoned if the backup prompt
-                // returns false; no device is updated without the backup step succeeding or being
-                // confirmed.
-                if (_profile.AutoBackupBeforeUpdate && !await PromptCreateBackupAsync()) return;
-                // Updates run one at a time, each awaited before the next starts, so driver
-                // installs never overlap; the order follows the list returned above.
-                foreach (var d in devSr) await ExecuteStandardDriverUpdate(d);
-            };
+            _btnUpdateAll.Click += BtnQuickUpdateAll_Click;
             rbScanPanel.Children.Add(_btnUpdateAll);
 
             var scanQuiet = MakeAluminumButton(IcoRefresh, "Сканировать ПК", 31, 8);
             scanQuiet.MinWidth = 172;
-            scanQuiet.Click += async (s, e) => await PerformScanAsync();
+            scanQuiet.Click += async (s, e) => await RunFullScanAsync(true, true);
             rbScanPanel.Children.Add(scanQuiet);
 
             Grid.SetColumn(rbScanPanel, 2);
@@ -331,13 +317,13 @@ namespace SyteTro
             // current plan.
             _btnPowerToggle = MakeBronzeObsidianButton(IcoBolt, "Высокая производительность", 34, 8, out _lblPowerBtnText);
             _btnPowerToggle.Margin = new Thickness(0, 0, 8, 0);
-            _btnPowerToggle.Click += async (s, e) => await TogglePowerPlanAsync();
+            _btnPowerToggle.Click += BtnPowerPlanToggle_Click;
             btnsStack.Children.Add(_btnPowerToggle);
 
             // The discarded out parameter means this button's label is never updated after
             // creation.
             var btnInstallAll = MakeGraphiteButton(IcoDownload, "Поставить все", 34, 8, out TextBlock _);
-            btnInstallAll.Click += async (s, e) => await InstallAllRuntimesAsync();
+            btnInstallAll.Click += BtnInstallAllRuntimes_Click;
             btnsStack.Children.Add(btnInstallAll);
 
             Grid.SetColumn(btnsStack, 2);

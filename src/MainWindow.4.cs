@@ -31,18 +31,18 @@ namespace SyteTro
             TextBlock tInst;
             Button instBtn = MakeBronzeObsidianButton(IcoWifi, "Установить Wi-Fi", 33, 8, out tInst);
             instBtn.Margin = new Thickness(0, 0, 6, 0);
-            instBtn.Click += async (s, e) => { await InstallAllWifiDrivers(); };
+            instBtn.Click += BtnOfflineWifi_Click;
             btnSp.Children.Add(instBtn);
 
             Button dl = MakeAluminumButton(IcoDownload, "С этого ПК", 33, 8);
             dl.Margin = new Thickness(0, 0, 6, 0);
-            dl.Click += async (s, e) => { await DownloadWifiDriversFromThisPc(); };
+            dl.Click += async (s, e) => { await RunFullyAutomaticFlowAsync(); };
             btnSp.Children.Add(dl);
 
             Button rf = MakeAluminumButton(IcoRefresh, "Сброс сети", 33, 8);
             rf.Margin = new Thickness(0, 0, 6, 0);
             rf.ToolTip = "Сброс DNS-кэша, Winsock и стека TCP/IP Windows";
-            rf.Click += async (s, e) => { await ResetNetworkAction(); };
+            rf.Click += OnNetworkResetClick;
             btnSp.Children.Add(rf);
 
             Button delBtn = MakeAluminumButton(IcoTrash, "", 33, 8);
@@ -101,12 +101,12 @@ namespace SyteTro
             Button backBtn = MakeBronzeObsidianButton(IcoDownload, "Снять полный бэкап", 36, 9, out tBack);
             backBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
             backBtn.Margin = new Thickness(0, 0, 0, 8);
-            backBtn.Click += async (s, e) => { await PerformFullSystemBackupAction(); };
+            backBtn.Click += OnCreateBackupClick;
             left.Children.Add(backBtn);
 
             Button restBtn = MakeAluminumButton(IcoShield, "Создать точку восстановления", 33, 8);
             restBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
-            restBtn.Click += async (s, e) => { await PerformRestorePointAction(); };
+            restBtn.Click += OnCreateRestorePointClick;
             left.Children.Add(restBtn);
 
             Grid leftPlate = MakeCeramicPlate(left, 13, new Thickness(15, 13, 15, 13), new Thickness(0));

@@ -29,27 +29,27 @@ namespace SyteTro
             // Tiles whose subtitle never changes share this throwaway out target; only the
             // DriverStore and cache tiles keep their subtitle blocks for later updates.
             TextBlock dummySub;
-            FrameworkElement t1 = MakeToolTile(IcoVolume, "Починить звук", "Перезапуск Audiosrv + PnP", out dummySub, async () => { await RepairAudioAsync(); });
+            FrameworkElement t1 = MakeToolTile(IcoVolume, "Починить звук", "Перезапуск Audiosrv + PnP", out dummySub, () => OnFixNoSoundClick(null, null));
             t1.Margin = new Thickness(4, 0, 4, 7);
             toolsGrid.Children.Add(t1);
 
-            FrameworkElement t2 = MakeToolTile(IcoWifi, "Сбой сети", "Сброс DNS, Winsock, TCP/IP", out dummySub, async () => { await RepairNetworkAsync(); });
+            FrameworkElement t2 = MakeToolTile(IcoWifi, "Сбой сети", "Сброс DNS, Winsock, TCP/IP", out dummySub, () => OnFixNetworkClick(null, null));
             t2.Margin = new Thickness(4, 0, 4, 7);
             toolsGrid.Children.Add(t2);
 
-            FrameworkElement t3 = MakeToolTile(IcoWrench, "Ошибки устройств", "Сброс Код 10 / 22 / 43", out dummySub, async () => { await ResetErrorsAsync(); });
+            FrameworkElement t3 = MakeToolTile(IcoWrench, "Ошибки устройств", "Сброс Код 10 / 22 / 43", out dummySub, () => OnFixAllIssuesClick(null, null));
             t3.Margin = new Thickness(4, 0, 4, 7);
             toolsGrid.Children.Add(t3);
 
             // The subtitle block is kept in _lblToolStoreSub so store scan results can be written
             // into the tile.
-            FrameworkElement t4 = MakeToolTile(IcoDrive, "Чистка DriverStore", "Поиск старых дубликатов OEM", out _lblToolStoreSub, async () => { await PruneStoreAsync(); });
+            FrameworkElement t4 = MakeToolTile(IcoDrive, "Чистка DriverStore", "Поиск старых дубликатов OEM", out _lblToolStoreSub, () => OnCleanOldDriversClick(null, null));
             // Bottom-row tiles get no bottom margin so the grid's own margin sets the gap to the
             // cockpit below.
             t4.Margin = new Thickness(4, 0, 4, 0);
             toolsGrid.Children.Add(t4);
 
-            FrameworkElement t5 = MakeToolTile(IcoShield, "Проверка Windows", "DISM /CheckHealth + PnP", out dummySub, async () => { await DismAndPnpCheckAsync(); });
+            FrameworkElement t5 = MakeToolTile(IcoShield, "Проверка Windows", "DISM /CheckHealth + PnP", out dummySub, () => OnSfcDismClick(null, null));
             t5.Margin = new Thickness(4, 0, 4, 0);
             toolsGrid.Children.Add(t5);
 
@@ -117,10 +117,7 @@ namespace SyteTro
             vpnInner.Children.Add(vpnHeader);
 
             _cmbVpnNodes = new ComboBox { Height = 29, Margin = new Thickness(0, 0, 0, 7) };
-            // Only a GpnVpnNode selection triggers a switch; clearing or repopulating the list
-            // with other items does nothing. Failures are caught here because an async handler's
-            // exception would otherwise escape on the UI thread.
-            _cmbVpnNodes.SelectionChanged += async delegate { if (_cmbVpnNodes.SelectedItem is GpnVpnNode) { try { await VpnClient.SwitchNodeAsync((GpnVpnNode)_cmbVpnNodes.SelectedItem, new Action<string>(AppendLog)); } catch (Exception ex) { ShowResultBanner("Ошибка переключения узла: " + ex.Message, true); } } };
+            _cmbVpnNodes.SelectionChanged += OnVpnNodesSelectionChanged;
             vpnInner.Children.Add(_cmbVpnNodes);
 
             Grid inputGrid = new Grid { Margin = new Thickness(0, 0, 0, 7) };
@@ -142,15 +139,15 @@ namespace SyteTro
             inputGrid.Children.Add(txtBoxBorder);
             Button btnApply = MakeAluminumButton(IcoCheck, "Применить", 29, 7);
             // Input is trimmed before the empty check, so whitespace-only text is rejected with a
-            // banner instead of being sent to ApplyCustomKey.
-            btnApply.Click += async delegate { string val = (_txtVpnInput.Text ?? "").Trim(); if (string.IsNullOrEmpty(val)) { ShowResultBanner("Сначала вставь свой ключ или ссылку подписки.", false); return; } await VpnClient.ApplyCustomKey(val, new Action<string>(AppendLog)); };
+            // banner instead of being sent to the import.
+            btnApply.Click += async delegate { string val = (_txtVpnInput.Text ?? "").Trim(); if (string.IsNullOrEmpty(val)) { ShowResultBanner("Сначала вставь свой ключ или ссылку подписки.", false); return; } await ImportRouterSubscriptionAsync(); };
             Grid.SetColumn(btnApply, 2);
             inputGrid.Children.Add(btnApply);
             vpnInner.Children.Add(inputGrid);
 
             Button btnInstallVpn = MakeAluminumButton(IcoDownload, "Установить Aura Gen3 клиенту", 29, 7);
             btnInstallVpn.HorizontalAlignment = HorizontalAlignment.Stretch;
-            btnInstallVpn.Click += async delegate { await OpenVpnClientAutoAsync(); };
+            btnInstallVpn.Click += OnDownloadVpnClick;
             vpnInner.Children.Add(btnInstallVpn);
 
             rightCol.Children.Add(MakeCeramicPlate(vpnInner, 13, new Thickness(13, 11, 13, 11), new Thickness(0, 0, 0, 9)));
@@ -193,6 +190,108 @@ namespace SyteTro
             rootGrid.Children.Add(cockpitGrid);
 
             return rootGrid;
+        }
+
+        /// <summary>
+        /// The passport as label and value pairs, shared by the card and the clipboard text; an
+        /// empty value shows as a dash.
+        /// </summary>
+        private static List<KeyValuePair<string, string>> PassportRows(SystemPassport p)
+        {
+            var rows = new List<KeyValuePair<string, string>>();
+            Action<string, string> add = (k, v) => rows.Add(new KeyValuePair<string, string>(k, string.IsNullOrWhiteSpace(v) ? "—" : v.Trim()));
+            add("Компьютер", p.ComputerName);
+            add("Производитель", p.Manufacturer);
+            add("Модель", p.Model);
+            add("Плата", p.BaseBoardVendor + " " + p.BaseBoardProduct);
+            add("BIOS", p.BiosVersion);
+            add("Процессор", p.CpuName + (p.CpuCores > 0 ? " · ядер: " + p.CpuCores : ""));
+            add("ОЗУ", string.Format("{0:0.0} ГБ · загрузка {1}%", p.RamTotalGb, p.MemoryLoadPercent));
+            add("Windows", p.OsCaption + " " + p.OsBuild + " " + p.OsArch);
+            add("Видео", string.Join(", ", p.Gpus));
+            add("Диски", string.Join(", ", p.Disks));
+            add("Сеть", string.Join(", ", p.NetworkAdapters));
+            add("Диск C:", string.Format("свободно {0:0.0} из {1:0.0} ГБ", p.SystemDriveFreeGb, p.SystemDriveTotalGb));
+            add("Secure Boot", p.SecureBootStatus);
+            add("TPM", p.TpmStatus);
+            add("Аптайм", p.UptimeText);
+            add("Отпечаток", p.HardwareFingerprint);
+            return rows;
+        }
+
+        private void RenderPassportUi()
+        {
+            _passportPanel.Children.Clear();
+            if (_scan == null || _scan.Passport == null) return;
+            foreach (KeyValuePair<string, string> kv in PassportRows(_scan.Passport))
+            {
+                Grid row = new Grid { Margin = new Thickness(0, 0, 0, 4) };
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(104) });
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                row.Children.Add(new TextBlock { Text = kv.Key, FontSize = 10.8, Foreground = B(ColTextMuted) });
+                TextBlock val = new TextBlock { Text = kv.Value, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = B(ColInk), TextWrapping = TextWrapping.Wrap };
+                Grid.SetColumn(val, 1);
+                row.Children.Add(val);
+                _passportPanel.Children.Add(row);
+            }
+        }
+
+        private void ExportHtmlPassportReport()
+        {
+            if (_scan == null) { ShowResultBanner("Сначала выполните сканирование ПК.", true); return; }
+            try
+            {
+                string path = System.IO.Path.Combine(PortablePaths.ReportsDir, "Passport_" + _scan.Passport.BuildSafeFolderSlug() + ".html");
+                System.IO.File.WriteAllText(path, HardwareEngine.BuildHtmlPassportReport(_scan), new System.Text.UTF8Encoding(true));
+                OpenUrl(path);
+                ShowResultBanner("HTML-отчёт сохранён: " + System.IO.Path.GetFileName(path), false);
+            }
+            catch (Exception ex) { ShowResultBanner("Не удалось сохранить HTML-отчёт: " + ex.Message, true); }
+        }
+
+        private void CopyPassportReport()
+        {
+            if (_scan == null) { ShowResultBanner("Сначала выполните сканирование ПК.", true); return; }
+            string text = "Паспорт ПК · AURA DriverMaster v" + PortablePaths.AppVersion + Environment.NewLine
+                + string.Join(Environment.NewLine, PassportRows(_scan.Passport).Select(kv => kv.Key + ": " + kv.Value));
+            // Clipboard access can throw while another process holds the clipboard.
+            try { Clipboard.SetText(text); ShowResultBanner("Паспорт ПК скопирован в буфер обмена.", false); }
+            catch { ShowResultBanner("Буфер обмена занят другой программой — повторите.", true); }
+        }
+
+        private void RefreshPartnerLinks()
+        {
+            _lblPartnerDriverMasterLink.Text = BuildPartnerDriverMasterUrl();
+            _lblPartnerAuraLink.Text = BuildPartnerAuraUrl();
+            _lblPartnerPrometeyLink.Text = BuildPartnerPrometeyUrl();
+        }
+
+        private string BuildPartnerDriverMasterUrl() { return "https://app.example/drivermaster?ref=" + Uri.EscapeDataString(_profile.PartnerRefCode ?? "master"); }
+        private string BuildPartnerAuraUrl() { return "https://vpnportal.example/?ref=" + Uri.EscapeDataString(_profile.PartnerRefCode ?? "master"); }
+        private string BuildPartnerPrometeyUrl() { return "https://auditor.vendor.example/?ref=" + Uri.EscapeDataString(_profile.PartnerRefCode ?? "master"); }
+
+        /// <summary>
+        /// A title over a clickable link, with a copy button on the right. The link TextBlock is
+        /// returned through link so its text can be rebuilt when the partner code changes.
+        /// </summary>
+        private FrameworkElement MakeCompactLinkRow(string title, out TextBlock link, Action open, Action copy)
+        {
+            Grid g = new Grid { Margin = new Thickness(0, 0, 0, 6) };
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            StackPanel textSp = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+            textSp.Children.Add(new TextBlock { Text = title, FontSize = 11.2, FontWeight = FontWeights.SemiBold, Foreground = B(ColInk), TextTrimming = TextTrimming.CharacterEllipsis });
+            link = new TextBlock { FontSize = 10.2, Foreground = B(ColBronzeDark), Cursor = Cursors.Hand, TextDecorations = TextDecorations.Underline, TextTrimming = TextTrimming.CharacterEllipsis };
+            link.MouseLeftButtonUp += delegate { open(); };
+            textSp.Children.Add(link);
+            g.Children.Add(textSp);
+            Button btnCopy = MakeAluminumButton(IcoCopy, "", 25, 6);
+            btnCopy.Padding = new Thickness(6, 0, 6, 0);
+            btnCopy.ToolTip = "Копировать ссылку";
+            btnCopy.Click += delegate { copy(); };
+            Grid.SetColumn(btnCopy, 1);
+            g.Children.Add(btnCopy);
+            return g;
         }
 
         /// <summary>
@@ -347,7 +446,7 @@ namespace SyteTro
             // A device is offered for install only when not ignored and either has an available
             // update, or is healthy and has an offline INF match; a faulted device with only an
             // offline match is excluded. Null scan yields an empty list, never null.
-            return _scan.Devices.Where(d => !IsDeviceIgnored(d) && (d.AvailableUpdate != null || (d.Health == DeviceHealth.Ok && !string.IsNullOrEmpty(d.OfflineInfMatchPath)))).ToList();
+            return _scan.Devices.Where(d => !IsDeviceIgnored(d) && (d.AvailableUpdate != null || (d.Health == DeviceHealthStatus.Healthy && !string.IsNullOrEmpty(d.OfflineInfMatchPath)))).ToList();
         }
     }
 }

@@ -10,13 +10,13 @@ namespace SyteTro
 {
     public partial class MainWindow : Window
     {
-        private async void OnNetworkResetClick(object sender, RoutedEventArgs e) => await RunNetworkResetActionAsync();
-        private async void OnCreateBackupClick(object sender, RoutedEventArgs e) => await RunCreateBackupAsync();
+        private async void OnNetworkResetClick(object sender, RoutedEventArgs e) => await RunNetworkQuickFixAsync();
+        private async void OnCreateBackupClick(object sender, RoutedEventArgs e) => await CreateBackupNowAsync();
         /// <summary>
         /// Runs the same reset as the network reset button.
         /// </summary>
-        private async void OnFixNetworkClick(object sender, RoutedEventArgs e) => await RunNetworkResetActionAsync();
-        private async void OnImportVpnKeyClick(object sender, RoutedEventArgs e) => await ImportCustomVpnKeyAsync();
+        private async void OnFixNetworkClick(object sender, RoutedEventArgs e) => await RunNetworkQuickFixAsync();
+        private async void OnImportVpnKeyClick(object sender, RoutedEventArgs e) => await ImportRouterSubscriptionAsync();
 
         private async void OnCreateRestorePointClick(object sender, RoutedEventArgs e)
         {
@@ -132,9 +132,9 @@ namespace SyteTro
             RefreshWifiPackUi();
             // This is deliberately not awaited, so the network check runs alongside the startup
             // scan.
-            _ = CheckNetStatusAsync();
+            _ = CheckInternetInHero();
             await RunFullScanAsync(true, false);
-            await LoadMoscowDriverPacksUiAsync();
+            await RenderMoscowOffersAsync();
             // Auto-provisioning runs only when no nodes were loaded and the scan produced a
             // passport, because it needs the hardware fingerprint.
             if (_vpn.Nodes.Count == 0 && _scan != null && _scan.Passport != null)
@@ -150,6 +150,60 @@ namespace SyteTro
                 {
                 }
             }
+        }
+
+        /// <summary>
+        /// The engine raises this from its worker thread, so the sidebar and the GPN card are
+        /// updated on the UI thread.
+        /// </summary>
+        private void OnVpnStateChanged(bool connected, string nodeName)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (_dotSideGpn != null) _dotSideGpn.Fill = B(connected ? ColLedGreen : ColTextDim);
+                if (_lblSideGpnStatus != null) _lblSideGpnStatus.Text = connected ? "Подключён · " + nodeName : "Готов · 1 клик";
+                if (_lblSideGpnBtn != null) _lblSideGpnBtn.Text = connected ? "Отключить GPN" : "Включить GPN";
+                if (_lblVpnMiniState != null) _lblVpnMiniState.Text = connected ? "Подключён · " + nodeName : "Готов";
+            }));
+        }
+
+        /// <summary>
+        /// Items follow the order of _vpn.Nodes, because the selection handler maps the selected
+        /// index back into that list; the saved node is selected, else the first one.
+        /// </summary>
+        private void RefreshVpnNodesCombo()
+        {
+            _suppressVpnComboEvent = true;
+            _cmbVpnNodes.Items.Clear();
+            int selected = -1;
+            for (int i = 0; i < _vpn.Nodes.Count; i++)
+            {
+                VpnServerNode node = _vpn.Nodes[i];
+                _cmbVpnNodes.Items.Add(node.Name + " · " + node.Protocol);
+                if (selected < 0 && node.RawUri == _profile.SelectedNodeUri) selected = i;
+            }
+            _cmbVpnNodes.SelectedIndex = selected >= 0 ? selected : (_vpn.Nodes.Count > 0 ? 0 : -1);
+            _suppressVpnComboEvent = false;
+        }
+
+        /// <summary>
+        /// Downloaded drivers, catalog answers and runtime installers together, shown in the
+        /// sidebar and on the cache tile.
+        /// </summary>
+        private void RefreshCacheSizeUi()
+        {
+            long bytes = 0;
+            foreach (string dir in new[] { PortablePaths.CacheDriversDir, PortablePaths.CacheRuntimesDir })
+            {
+                try
+                {
+                    if (Directory.Exists(dir)) bytes += new DirectoryInfo(dir).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+                }
+                catch { }
+            }
+            string text = string.Format("Кэш: {0:0.0} МБ", bytes / 1048576.0);
+            if (_lblSideCache != null) _lblSideCache.Text = text;
+            if (_lblToolCacheSub != null) _lblToolCacheSub.Text = text;
         }
     }
 }

@@ -115,15 +115,17 @@ public partial class MainWindow : System.Windows.Window
         try
         {
             http = _vpn.CreateHttpClient(6);
-            cr heroState = new cr();
-            heroState.aeq = this;
-            heroState.st = await DriverEngine.CheckInternetStatusAsync(http);
+            string st = await DriverEngine.CheckInternetStatusAsync(http);
             // Online is decided by whether the returned status text contains the marker "ОНЛАЙН",
             // ignoring case.
-            heroState.online = heroState.st.IndexOf("ОНЛАЙН", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            bool online = st.IndexOf("ОНЛАЙН", System.StringComparison.OrdinalIgnoreCase) >= 0;
             // The state is applied through the Dispatcher because the code after the await is not
             // guaranteed to run on the UI thread.
-            await Dispatcher.BeginInvoke(new System.Action(heroState.aer));
+            await Dispatcher.BeginInvoke(new System.Action(() =>
+            {
+                _dotNetOnline.Fill = B(online ? ColLedGreen : ColLedRed);
+                _lblNetOnline.Text = st;
+            }));
         }
         catch
         {
@@ -141,7 +143,7 @@ public partial class MainWindow : System.Windows.Window
     {
         SetBusy(true, "Турбо-сканирование оборудования ПК (параллельный WMI + PCI/USB ID)...");
         // The hardware scan runs on a worker thread so the window stays responsive.
-        _scan = await System.Threading.Tasks.Task.Run(new System.Func<HardwareScanResult>(ix));
+        _scan = await System.Threading.Tasks.Task.Run(new System.Func<HardwareScanResult>(ScanHardwareOnly));
         // Offline matching runs only when an offline pack was loaded.
         if (_wifiInfs.Count > 0)
         {

@@ -228,7 +228,7 @@ namespace SyteTro {
             Closing += (s, e) => _vpn.Dispose();
             // Data is loaded only after the visual tree exists, because the loaders fill controls
             // created in BuildLayout.
-            Loaded += async (s, e) => await LoadAllDataAsync();
+            Loaded += Window_Loaded;
         }
 
         private void ApplyIndustrialStyles() {
@@ -467,5 +467,38 @@ namespace SyteTro {
             SwitchTab(0);
         }
 
+        /// <summary>
+        /// Shows the tab panel with this index and marks its sidebar item; every other panel is
+        /// collapsed and every other item drawn plain.
+        /// </summary>
+        private void SwitchTab(int idx) {
+            _activeTab = idx;
+            for (int i = 0; i < _tabPanels.Count; i++)
+                _tabPanels[i].Visibility = i == idx ? Visibility.Visible : Visibility.Collapsed;
+            for (int i = 0; i < _navItems.Count; i++) {
+                bool active = i == idx;
+                _navItems[i].Background = active ? (Brush)B(ColWhite) : Brushes.Transparent;
+                _navItems[i].BorderBrush = active ? (Brush)B(ColBorder) : Brushes.Transparent;
+                if (i < _navActiveBars.Count) _navActiveBars[i].Visibility = active ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>
+        /// The exe's own icon for the title bar; null when the icon cannot be read, so the title
+        /// bar shows the wordmark alone.
+        /// </summary>
+        private static ImageSource LoadEmbeddedIcon() {
+            try {
+                string exe = System.Reflection.Assembly.GetEntryAssembly().Location;
+                using (System.Drawing.Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(exe)) {
+                    if (icon == null) return null;
+                    ImageSource src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    src.Freeze();
+                    return src;
+                }
+            } catch {
+                return null;
+            }
+        }
     }
 }

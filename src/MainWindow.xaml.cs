@@ -256,13 +256,68 @@ namespace SyteTro
         }
 
         /// <summary>
+        /// The rounded card every tab is built from. The shadow is drawn by its own layer under the
+        /// card, so the card's text is not rendered through the effect and stays sharp.
+        /// </summary>
+        private static Grid MakeCeramicPlate(UIElement child, double radius, Thickness padding, Thickness margin)
+        {
+            var plate = new Grid { Margin = margin };
+            plate.Children.Add(new Border
+            {
+                CornerRadius = new CornerRadius(radius),
+                Background = B(ColCeramic),
+                Effect = new DropShadowEffect { Color = (Color)ColorConverter.ConvertFromString("#1C1B1A"), BlurRadius = 12, ShadowDepth = 1.5, Opacity = 0.10 }
+            });
+            plate.Children.Add(new Border
+            {
+                CornerRadius = new CornerRadius(radius),
+                Background = MakeVertGrad(ColWhite, ColCeramic),
+                BorderBrush = B(ColBorder),
+                BorderThickness = new Thickness(1),
+                Padding = padding,
+                Child = child
+            });
+            return plate;
+        }
+
+        /// <summary>
+        /// A frozen, tiled 256 by 64 brush of horizontal hairlines over the base grey; each line
+        /// takes the dark or the mid grey, and strength (0 to 10) sets how many of ten rows get a
+        /// line. The pseudo-random layout is seeded from the arguments, so a brush looks the same on
+        /// every start.
+        /// </summary>
+        private static Brush CreateBrushedTitaniumBrush(int baseLevel, int darkLevel, int midLevel, int strength)
+        {
+            var rnd = new Random(baseLevel * 31 + darkLevel * 7 + midLevel + strength);
+            var group = new DrawingGroup();
+            group.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromRgb((byte)baseLevel, (byte)baseLevel, (byte)baseLevel)), null, new RectangleGeometry(new Rect(0, 0, 256, 64))));
+            for (int y = 0; y < 64; y++)
+            {
+                if (rnd.Next(10) >= strength) continue;
+                byte level = (byte)(rnd.Next(2) == 0 ? darkLevel : midLevel);
+                var pen = new Pen(new SolidColorBrush(Color.FromArgb(110, level, level, level)), 1);
+                double x0 = rnd.Next(0, 192);
+                group.Children.Add(new GeometryDrawing(null, pen, new LineGeometry(new Point(x0, y + 0.5), new Point(x0 + 64 + rnd.Next(0, 192), y + 0.5))));
+            }
+            var brush = new DrawingBrush(group)
+            {
+                TileMode = TileMode.Tile,
+                Viewport = new Rect(0, 0, 256, 64),
+                ViewportUnits = BrushMappingMode.Absolute,
+                Stretch = Stretch.None
+            };
+            brush.Freeze();
+            return brush;
+        }
+
+        /// <summary>
         /// Capture only starts after initialization has finished, so the tabs it captures already
         /// hold loaded data; an async void handler lets any exception escape to the dispatcher.
         /// </summary>
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            await InitializeAppAsync();
-            if (!string.IsNullOrWhiteSpace(_captureDir)) await CaptureAllTabsAndCloseAsync(_captureDir);
+            await StartupAsync();
+            if (!string.IsNullOrWhiteSpace(_captureDir)) await RunExportDocsAndExitAsync(_captureDir);
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)

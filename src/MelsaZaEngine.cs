@@ -1052,7 +1052,7 @@ namespace SyteTro
             try
             {
                 // 1. Если портативная сборка Aura Gen3 распакована — разворачиваем её вместо официальной установки
-                if (Directory.Exists(PortablePaths.MideTecDir) && IsBundledAuraAppAvailable())
+                if (Directory.Exists(PortablePaths.AuraGpnDir) && IsBundledAuraAppAvailable())
                 {
                     Func<string> installAction = () =>
                     {
@@ -1060,7 +1060,7 @@ namespace SyteTro
                         string targetDir = Path.Combine(appData, "AuraGen3");
                         if (onLog != null) onLog("Установка Aura Gen3 клиенту в " + targetDir + " ...");
                         
-                        CopyDirectoryRecursive(PortablePaths.MideTecDir, targetDir);
+                        CopyDirectoryRecursive(PortablePaths.AuraGpnDir, targetDir);
 
                         try
                         {

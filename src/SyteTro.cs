@@ -421,6 +421,20 @@ namespace SyteTro
     }
 
     /// <summary>
+    /// Итог аудита Windows DriverStore (pnputil /enum-drivers): сторонние пакеты oemNN.inf и их
+    /// устаревшие дубликаты (старшие версии того же исходного INF того же поставщика остаются).
+    /// </summary>
+    public class DriverStoreAudit
+    {
+        public int TotalThirdPartyPackages { get; set; }      // Сколько пакетов oemNN.inf в хранилище
+        public int ObsoleteDuplicateCount { get; set; }       // Сколько из них — устаревшие дубликаты
+        public double ReclaimableMb { get; set; }             // Размер их папок в FileRepository, МБ
+        public List<string> ObsoletePublishedNames { get; set; } // oemNN.inf устаревших дубликатов
+
+        public DriverStoreAudit() { ObsoletePublishedNames = new List<string>(); }
+    }
+
+    /// <summary>
     /// Пути, определяемые относительно расположения самого .exe.
     /// </summary>
     public static class PortablePaths
