@@ -311,6 +311,7 @@ namespace SyteTro
                     if (seen.Add(n.RawUri)) safe.Add(n);
                 }
                 Nodes = safe;
+                parsed = safe;
 
                 if (profile != null)
                 {
