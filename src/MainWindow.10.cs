@@ -36,7 +36,7 @@ namespace SyteTro
             using (var client = _vpn.CreateHttpClient(300))
             {
                 summary = await DriverEngine.UpdateAllDriversAsync(
-                    _scan!,
+                    new HardwareScanResult { Passport = _scan!.Passport, Devices = _scan.Devices.Where(d => !IsDeviceIgnored(d)).ToList() },
                     _wifiInfs,
                     client,
                     _profile.AutoRestorePoint,
