@@ -580,14 +580,13 @@ namespace SyteTro
                         string sv = spec != null ? Convert.ToString(spec) : "";
                         // SpecVersion can hold several comma-separated values. Only the first one
                         // is shown, for example "2.0, 0, 1.38" becomes "TPM 2.0".
-                        p.TpmStatus = !string.IsNullOrWhiteSpace(sv) ? "TPM " + sv.Split(',')[0].Trim() : "TPM 2.0 Активен";
+                        p.TpmStatus = !string.IsNullOrWhiteSpace(sv) ? "TPM " + sv.Split(',')[0].Trim() : HasTpmDevice() ? "TPM Активен" : "Не обнаружен";
                     }
                     else
                     {
-                        // Without the WMI subkey, the presence of the TPM service key alone is
-                        // reported as ready.
-                        using (var tpmD = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\TPM"))
-                            p.TpmStatus = tpmD != null ? "TPM 2.0 Готов" : "Не обнаружен";
+                        // Without the WMI subkey, a device bound to the TPM driver service is
+                        // reported as ready. The service key alone is installed on every machine.
+                        p.TpmStatus = HasTpmDevice() ? "TPM 2.0 Готов" : "Не обнаружен";
                     }
                 }
             }
@@ -756,6 +755,8 @@ namespace SyteTro
         private static int SafeInt(object o) { try { return o == null ? 0 : Convert.ToInt32(o); } catch { return 0; } }
         private static long SafeLong(object o) { try { return o == null ? 0L : Convert.ToInt64(o); } catch { return 0L; } }
         private static void Log(Action<string> cb, string msg) { if (cb != null) cb(msg); }
+        // The service's Enum key counts the devices that the TPM driver runs for.
+        private static bool HasTpmDevice() { using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\TPM\Enum")) return k != null && SafeInt(k.GetValue("Count")) > 0; }
 
         private class RawPnpRow
         {

@@ -97,7 +97,7 @@ namespace SyteTro
                 _profile.Save(PortablePaths.RootDir);
                 // Reconnects only when a tunnel is already up and the pick differs from it. A null
                 // ActiveNode counts as different.
-                if (_vpn.IsConnected && (_vpn.ActiveNode == null || _vpn.ActiveNode.RawUri != selectedNode.RawUri))
+                if (_vpn.IsConnected && !_isBusyNow && (_vpn.ActiveNode == null || _vpn.ActiveNode.RawUri != selectedNode.RawUri))
                 {
                     SetBusy(true, "Переключение Aura GPN на " + selectedNode.Name + "...");
                     bool success = await _vpn.ConnectAsync(selectedNode, _profile.VpnMode, _profile.VpnRouting, _profile.VpnCongestion, AppendLog);

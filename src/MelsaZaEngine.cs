@@ -28,6 +28,7 @@ namespace SyteTro
         private bool _proxyOwnedByUs;
         private string _activeConfigPath;
         private readonly object _lock = new object();
+        private int _externalProxyPort = 2080;
 
         public bool IsConnected { get; private set; }
         public VpnServerNode ActiveNode { get; private set; }
@@ -63,7 +64,7 @@ namespace SyteTro
                     {
                         var result = tcp.BeginConnect("127.0.0.1", port, null, null);
                         bool success = result.AsyncWaitHandle.WaitOne(160);
-                        if (success && tcp.Connected) return true;
+                        if (success && tcp.Connected) { _externalProxyPort = port; return true; }
                     }
                 }
                 catch { }
@@ -83,7 +84,7 @@ namespace SyteTro
             else if (DetectExternalAuraProxy2080())
             {
                 handler.UseProxy = true;
-                handler.Proxy = new WebProxy("http://127.0.0.1:2080");
+                handler.Proxy = new WebProxy("http://127.0.0.1:" + _externalProxyPort);
             }
 
             var http = new HttpClient(handler);
@@ -122,7 +123,8 @@ namespace SyteTro
                         if (!File.Exists(stateFile)) continue;
                         string json = File.ReadAllText(stateFile, Encoding.UTF8);
                         var ser = new JavaScriptSerializer();
-                        var dict = ser.Deserialize<Dictionary<string, object>>(json);
+                        Dictionary<string, object> dict;
+                        try { dict = ser.Deserialize<Dictionary<string, object>>(json); } catch { continue; }
                         if (dict == null) continue;
 
                         if (dict.ContainsKey("nodes") && dict["nodes"] is System.Collections.ArrayList)
@@ -184,8 +186,12 @@ namespace SyteTro
                 // 2. Если есть явная пользовательская подписка из профиля — импортируем её без ограничений zovue
                 if (profile != null && !string.IsNullOrWhiteSpace(profile.AuraSubscriptionUrl) && profile.AuraSubscriptionUrl.IndexOf("zovue.", StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    var importedList = await ImportKeyOrSubscriptionAsync(profile.AuraSubscriptionUrl, profile, onLog);
-                    if (importedList.Count > 0) return true;
+                    try
+                    {
+                        var importedList = await ImportKeyOrSubscriptionAsync(profile.AuraSubscriptionUrl, profile, onLog);
+                        if (importedList.Count > 0) return true;
+                    }
+                    catch (Exception ex) { LastError = ex.Message; }
                 }
 
                 // 3. Получение официальной ссылки подписки через сервер инициализации
@@ -872,6 +878,7 @@ namespace SyteTro
                         if (!portReady || p.HasExited)
                         {
                             try { if (!p.HasExited) p.Kill(); } catch { }
+                            try { p.Dispose(); } catch { }
                             LastError = "Ядро MideTec не смогло открыть локальный порт " + LocalMixedPort + ".";
                             if (onLog != null) onLog("ОШИБКА GPN: " + LastError);
                             return false;

@@ -130,6 +130,19 @@ namespace SyteTro.Tests
             }
         }
 
+        [Fact]
+        public async Task EnsureAutoProvisioned_TurnsToTheInitServerWhenTheProfileSubscriptionFails()
+        {
+            using (var server = new LocalHttpServer(ctx => LocalHttpServer.Reply(ctx, new byte[0], 404)))
+            {
+                var log = new List<string>();
+                var profile = new MasterProfile { AuraSubscriptionUrl = server.BaseUrl };
+
+                Assert.False(await new MelsaZaEngine().EnsureAutoProvisionedAsync(profile, "hwid", log.Add));
+                Assert.Contains("Инициализация ускорителя MideTec...", log);
+            }
+        }
+
         // ---- node URIs ----
 
         private static string Summary(string uri, string secret)
@@ -335,16 +348,19 @@ namespace SyteTro.Tests
         }
 
         [Fact]
-        public void CreateHttpClient_UsesAnExternalAuraProxyOn2080WhenNotConnected()
+        public void CreateHttpClient_UsesTheExternalAuraProxyPortThatAnswersWhenNotConnected()
         {
-            var external = new TcpListener(IPAddress.Loopback, 2080);
-            external.Start();
-            try
+            foreach (int port in new[] { 2080, 10808 })
             {
-                var proxy = ProxyOf(new MelsaZaEngine().CreateHttpClient());
-                Assert.Equal(new Uri("http://127.0.0.1:2080/"), proxy.GetProxy(new Uri("http://203.0.113.1/")));
+                var external = new TcpListener(IPAddress.Loopback, port);
+                external.Start();
+                try
+                {
+                    var proxy = ProxyOf(new MelsaZaEngine().CreateHttpClient());
+                    Assert.Equal(new Uri("http://127.0.0.1:" + port + "/"), proxy.GetProxy(new Uri("http://203.0.113.1/")));
+                }
+                finally { external.Stop(); }
             }
-            finally { external.Stop(); }
         }
 
         // .NET's WebProxy never proxies loopback URLs, so the proxy request is written by hand.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace SyteTro.Tests
@@ -128,6 +129,24 @@ namespace SyteTro.Tests
 
             Assert.Null(PciUsbHardwareDb.Resolve("ROOT\\LEGACY_BEEP\\0000", new List<string> { "ACPI\\PNP0C0A", "PCI\\VEN_80&DEV_1" }));
             Assert.Null(PciUsbHardwareDb.Resolve(null, null));
+        }
+
+        // ---- the passport's TPM line ----
+
+        [Fact]
+        public void CollectPassport_FindsATpmOnlyWhenADeviceUsesItsDriver()
+        {
+            const string tpmService = @"SYSTEM\CurrentControlSet\Services\TPM";
+            Registry.LocalMachine.CreateSubKey(tpmService).Dispose();
+            try
+            {
+                Assert.Equal("Не обнаружен", HardwareEngine.CollectPassport().TpmStatus);
+
+                using (var devices = Registry.LocalMachine.CreateSubKey(tpmService + @"\Enum"))
+                    devices.SetValue("Count", 1, RegistryValueKind.DWord);
+                Assert.Equal("TPM 2.0 Готов", HardwareEngine.CollectPassport().TpmStatus);
+            }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(tpmService, false); }
         }
 
         // ---- the HTML passport ----
