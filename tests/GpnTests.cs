@@ -22,7 +22,7 @@ namespace SyteTro.Tests
         private const string TrojanPl = "trojan://pw2@pl.node.example:443#PL%20Warsaw";
         private const string SsNl = "ss://YWVzLTI1Ni1nY206c2VjcmV0@198.51.100.7:8388#NL%20Amsterdam";
 
-        // The self-test's own nodes (SyteTro-v3.0-src.cs, step 3).
+        // The self-test's own nodes (Program.cs, step 3).
         private const string SelfTestHy2 = "hysteria2://testpass@fi.node.example:9443?sni=fi.node.example&alpn=h3&obfs=salamander&obfs-password=TestObfs123&mport=40001-50000#FI%20Aura%20GPN";
         private const string SelfTestVless = "vless://00000000-0000-4000-a000-000000000001@203.0.113.53:443?flow=xtls-rprx-vision&security=reality&fp=chrome&sid=1234&sni=google.com&pbk=ERERERERERERERERERERERERERERERERERERERERERE#DE%20VLESS";
 
