@@ -11,7 +11,7 @@ namespace SyteTro
 {
     public partial class MainWindow
     {
-        private async Task RunFullyAutomaticFlowAsync()
+        private async Task ExportNetworkDriversFromThisPcAsync()
         {
             if (_isBusyNow) return;
             // A missing scan is run first, because the export below reads _scan.Devices.
@@ -45,23 +45,23 @@ namespace SyteTro
             ShowResultBanner($"Бэкап сохранён: {record.InfCount} драйв., {record.WifiProfileCount} Wi-Fi ({record.TotalBytes/1024.0/1024.0:0.0} МБ).", record.InfCount==0);
         }
 
-        private void BackupOpenFolder_Click(BackupRecord cap) { OpenFolder(cap.FolderPath); }
-        private async void BackupRestoreThis_Click(BackupRecord cap)
+        private void BackupOpenFolder_Click(BackupRecord record) { OpenFolder(record.FolderPath); }
+        private async void BackupRestoreThis_Click(BackupRecord record)
         {
             if(_isBusyNow) return;
-            SetBusy(true, $"Восстановление бэкапа: {cap.Model}...");
-            CommandResult res = await DriverEngine.RestoreDriverBackupAsync(cap, _profile.AutoRestorePoint, true, AppendLog);
+            SetBusy(true, $"Восстановление бэкапа: {record.Model}...");
+            CommandResult res = await DriverEngine.RestoreDriverBackupAsync(record, _profile.AutoRestorePoint, true, AppendLog);
             SetBusy(false, null);
             // The driver list is rescanned after a restore, so the view shows the drivers now
             // installed.
             await RunFullScanAsync(false, false);
-            ShowResultBanner(res.Success ? $"Бэкап восстановлен ({cap.InfCount} драйв.)." : $"Восстановление завершено (код {res.ExitCode}).", !res.Success);
+            ShowResultBanner(res.Success ? $"Бэкап восстановлен ({record.InfCount} драйв.)." : $"Восстановление завершено (код {res.ExitCode}).", !res.Success);
         }
-        private void BackupDeleteThis_Click(BackupRecord cap)
+        private void BackupDeleteThis_Click(BackupRecord record)
         {
             // Deletion runs only after an explicit Yes; any other answer leaves the backup.
-            if (MessageBox.Show($"Удалить бэкап «{cap.Model}»?", "AURA DriverMaster", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-            if (DriverEngine.DeleteBackup(cap, AppendLog)) { RefreshBackupsUi(); ShowResultBanner("Бэкап удалён.", false); }
+            if (MessageBox.Show($"Удалить бэкап «{record.Model}»?", "AURA DriverMaster", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            if (DriverEngine.DeleteBackup(record, AppendLog)) { RefreshBackupsUi(); ShowResultBanner("Бэкап удалён.", false); }
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace SyteTro
             }
         }
 
-        private async Task ImportRouterSubscriptionAsync()
+        private async Task ImportVpnKeyOrSubscriptionAsync()
         {
             if (_isBusyNow) return;
             // Null or whitespace-only input becomes empty and returns before any busy state is
@@ -128,7 +128,7 @@ namespace SyteTro
             ShowResultBanner(nodes.Count > 0 ? $"Подписка применена · узлов: {nodes.Count}" : "Ключ или ссылка не распознаны.", nodes.Count == 0);
         }
 
-        private async Task EnableHardwareGpnNativeAsync()
+        private async Task ToggleGpnAsync()
         {
             // While connected, the button acts as a toggle and disconnects without the busy check,
             // so it can disconnect even while another task runs.
@@ -149,7 +149,7 @@ namespace SyteTro
             else { ShowResultBanner("Aura GPN подключён: " + (_vpn.ActiveNode?.Name ?? "OK"), false); }
         }
 
-        private async Task RunExportDocsAndExitAsync(string dir)
+        private async Task CaptureAllTabsAndCloseAsync(string dir)
         {
             try
             {

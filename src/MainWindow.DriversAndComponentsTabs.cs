@@ -87,25 +87,25 @@ namespace SyteTro
             _lblPcSubtitle = new TextBlock { Text = "Точный поиск WHQL по OEM SUBSYS · Microsoft Catalog + локальная база", FontSize = 11.0, Foreground = B(ColTextMuted), Margin = new Thickness(0, 2, 0, 8), TextTrimming = TextTrimming.CharacterEllipsis };
             centerPanel.Children.Add(_lblPcSubtitle);
 
-            var hDataRow = new StackPanel { Orientation = Orientation.Horizontal };
+            var kpiRow = new StackPanel { Orientation = Orientation.Horizontal };
             // Each KPI chip sets the active filter, then restyles the pills, then re-renders the
             // list; the style update must come after the filter change so the highlighted pill
             // matches the list.
-            hDataRow.Children.Add(MakeKpiChip("Обновить", "0", ColBronze, out _kpiUpdVal, () => { _activeFilter = "updates"; UpdateFilterPillsStyle(); RenderDevicesList(); }));
-            hDataRow.Children.Add(MakeKpiChip("Ошибки", "0", ColLedRed, out _kpiProbVal, () => { _activeFilter = "problems"; UpdateFilterPillsStyle(); RenderDevicesList(); }));
+            kpiRow.Children.Add(MakeKpiChip("Обновить", "0", ColBronze, out _kpiUpdVal, () => { _activeFilter = "updates"; UpdateFilterPillsStyle(); RenderDevicesList(); }));
+            kpiRow.Children.Add(MakeKpiChip("Ошибки", "0", ColLedRed, out _kpiProbVal, () => { _activeFilter = "problems"; UpdateFilterPillsStyle(); RenderDevicesList(); }));
             // The "WHQL OK" chip selects the "all" filter rather than a dedicated one, since no
             // filter key for healthy devices exists in the pill list below.
-            hDataRow.Children.Add(MakeKpiChip("WHQL OK", "0", ColLedGreen, out _kpiOkVal, () => { _activeFilter = "all"; UpdateFilterPillsStyle(); RenderDevicesList(); }));
+            kpiRow.Children.Add(MakeKpiChip("WHQL OK", "0", ColLedGreen, out _kpiOkVal, () => { _activeFilter = "all"; UpdateFilterPillsStyle(); RenderDevicesList(); }));
             // The modules chip starts at "0/8", which matches the eight runtime modules named in
             // the components tab summary; it switches to tab index 1 instead of filtering.
-            hDataRow.Children.Add(MakeKpiChip("Модули", "0/8", ColTextMuted, out _kpiRtVal, () => SwitchTab(1)));
-            centerPanel.Children.Add(hDataRow);
+            kpiRow.Children.Add(MakeKpiChip("Модули", "0/8", ColTextMuted, out _kpiRtVal, () => SwitchTab(1)));
+            centerPanel.Children.Add(kpiRow);
             
             Grid.SetColumn(centerPanel, 1);
             operatorCardGrid.Children.Add(centerPanel);
 
             // Справа: основная кнопка обновления и кнопка сканирования
-            var rbScanPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            var actionButtonsPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             // The button's text block is returned through the out field so the label can be
             // changed later without rebuilding the button.
             _btnUpdateAll = MakeBronzeObsidianButton(IcoDownload, "Обновить всё", 37, 9, out _lblUpdateAllText);
@@ -114,15 +114,15 @@ namespace SyteTro
             _btnUpdateAll.MinWidth = 172;
             _btnUpdateAll.Margin = new Thickness(0, 0, 0, 6);
             _btnUpdateAll.Click += BtnQuickUpdateAll_Click;
-            rbScanPanel.Children.Add(_btnUpdateAll);
+            actionButtonsPanel.Children.Add(_btnUpdateAll);
 
-            var scanQuiet = MakeAluminumButton(IcoRefresh, "Сканировать ПК", 31, 8);
-            scanQuiet.MinWidth = 172;
-            scanQuiet.Click += async (s, e) => await RunFullScanAsync(true, true);
-            rbScanPanel.Children.Add(scanQuiet);
+            var btnScan = MakeAluminumButton(IcoRefresh, "Сканировать ПК", 31, 8);
+            btnScan.MinWidth = 172;
+            btnScan.Click += async (s, e) => await RunFullScanAsync(true, true);
+            actionButtonsPanel.Children.Add(btnScan);
 
-            Grid.SetColumn(rbScanPanel, 2);
-            operatorCardGrid.Children.Add(rbScanPanel);
+            Grid.SetColumn(actionButtonsPanel, 2);
+            operatorCardGrid.Children.Add(actionButtonsPanel);
 
             var operatorCardPlate = MakeCeramicPlate(operatorCardGrid, 13, new Thickness(16, 12, 16, 12), new Thickness(0, 0, 0, 9));
             Grid.SetRow(operatorCardPlate, 0);

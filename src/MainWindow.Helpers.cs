@@ -317,7 +317,7 @@ namespace SyteTro
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             await StartupAsync();
-            if (!string.IsNullOrWhiteSpace(_captureDir)) await RunExportDocsAndExitAsync(_captureDir);
+            if (!string.IsNullOrWhiteSpace(_captureDir)) await CaptureAllTabsAndCloseAsync(_captureDir);
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)

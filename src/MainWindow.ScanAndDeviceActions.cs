@@ -107,24 +107,24 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
-    private async System.Threading.Tasks.Task CheckInternetInHero()
+    private async System.Threading.Tasks.Task CheckInternetInTitleBarAsync()
     {
         // http is declared outside the try, so finally can dispose it even when the status check
-        // throws. Any failure leaves the hero unchanged.
+        // throws. Any failure leaves the title bar unchanged.
         System.Net.Http.HttpClient http = null;
         try
         {
             http = _vpn.CreateHttpClient(6);
-            string st = await DriverEngine.CheckInternetStatusAsync(http);
+            string status = await DriverEngine.CheckInternetStatusAsync(http);
             // Online is decided by whether the returned status text contains the marker "ОНЛАЙН",
             // ignoring case.
-            bool online = st.IndexOf("ОНЛАЙН", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            bool online = status.IndexOf("ОНЛАЙН", System.StringComparison.OrdinalIgnoreCase) >= 0;
             // The state is applied through the Dispatcher because the code after the await is not
             // guaranteed to run on the UI thread.
             await Dispatcher.BeginInvoke(new System.Action(() =>
             {
                 _dotNetOnline.Fill = B(online ? ColLedGreen : ColLedRed);
-                _lblNetOnline.Text = st;
+                _lblNetOnline.Text = status;
             }));
         }
         catch

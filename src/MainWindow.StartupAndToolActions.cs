@@ -16,7 +16,7 @@ namespace SyteTro
         /// Runs the same reset as the network reset button.
         /// </summary>
         private async void OnFixNetworkClick(object sender, RoutedEventArgs e) => await RunNetworkQuickFixAsync();
-        private async void OnImportVpnKeyClick(object sender, RoutedEventArgs e) => await ImportRouterSubscriptionAsync();
+        private async void OnImportVpnKeyClick(object sender, RoutedEventArgs e) => await ImportVpnKeyOrSubscriptionAsync();
 
         private async void OnCreateRestorePointClick(object sender, RoutedEventArgs e)
         {
@@ -132,7 +132,7 @@ namespace SyteTro
             RefreshWifiPackUi();
             // This is deliberately not awaited, so the network check runs alongside the startup
             // scan.
-            _ = CheckInternetInHero();
+            _ = CheckInternetInTitleBarAsync();
             await RunFullScanAsync(true, false);
             await RenderMoscowOffersAsync();
             // Auto-provisioning runs only when no nodes were loaded and the scan produced a

@@ -152,20 +152,20 @@ namespace SyteTro
             // figure starts, at (31, 31 - r).
             double angleRad = (angle - 90.0) * Math.PI / 180.0;
 
-            double startX = 31;
-            double startY = 31;
+            double centerX = 31;
+            double centerY = 31;
             double r = 28.5;
-            double ex = startX;
-            double ey = startY - r;
-            double endX = startX + r * Math.Cos(angleRad);
-            double endY = startY + r * Math.Sin(angleRad);
+            double startX = centerX;
+            double startY = centerY - r;
+            double endX = centerX + r * Math.Cos(angleRad);
+            double endY = centerY + r * Math.Sin(angleRad);
             // Over 180°, the large-arc flag tells WPF to take the long way round; without it, a
             // 75% arc would be drawn as the 25% one.
             var isLargeArc = angle > 180;
 
             var figure = new System.Windows.Media.PathFigure
             {
-                StartPoint = new System.Windows.Point(ex, ey),
+                StartPoint = new System.Windows.Point(startX, startY),
                 IsClosed = false
             };
             figure.Segments.Add(new System.Windows.Media.ArcSegment(

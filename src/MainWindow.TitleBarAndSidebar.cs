@@ -215,11 +215,11 @@ _btnSideGpn = MakeGraphiteButton(IcoBolt, "Включить GPN", 29, 7, out _lb
 _btnSideGpn.FontSize = 11;
 _btnSideGpn.HorizontalAlignment = HorizontalAlignment.Stretch;
 _btnSideGpn.ToolTip = "Быстрое подключение Aura GPN для скачивания драйверов NVIDIA/AMD/Intel";
-// The handler is async void; EnableHardwareGpnNativeAsync is awaited so that the UI thread
-// stays free while the download chain runs.
+// The handler is async void; ToggleGpnAsync is awaited so that the UI thread
+// stays free while the GPN connects.
 _btnSideGpn.Click += async (s, e) =>
 {
-await EnableHardwareGpnNativeAsync();
+await ToggleGpnAsync();
 };
 gpnMiniStack.Children.Add(_btnSideGpn);
 gpnMiniCardBorder.Child = gpnMiniStack;
@@ -303,16 +303,16 @@ HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch,
 VerticalContentAlignment = System.Windows.VerticalAlignment.Stretch
 };
 
-var rowHold = new Grid();
+var rowGrid = new Grid();
 // The first column is 4 px wide, so the 3 px marker with its 2 px left margin sits at the very
 // left edge of the row.
-rowHold.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4) }); // Маркер плашки слева
-rowHold.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(30) }); // Иконка
-rowHold.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); // Название
-rowHold.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // Значок бейджа
+rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4) }); // Маркер плашки слева
+rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(30) }); // Иконка
+rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); // Название
+rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); // Значок бейджа
 
 // Вертикальный маркер активной вкладки сбоку
-var activeIndicatorHook = new Border
+var activeMarker = new Border
 {
 Width = 3,
 Height = 20,
@@ -325,15 +325,15 @@ Visibility = Visibility.Collapsed
 };
 // The marker starts collapsed; it is only shown through the _navActiveBars entry for the selected
 // tab.
-_navActiveBars.Add(activeIndicatorHook);
-Grid.SetColumn(activeIndicatorHook, 0);
-rowHold.Children.Add(activeIndicatorHook);
+_navActiveBars.Add(activeMarker);
+Grid.SetColumn(activeMarker, 0);
+rowGrid.Children.Add(activeMarker);
 
 // Создание векторного изображения SVG иконки
-var iconVwb = MakeVectorIcon(icoPath, ColTextMuted, 15, new Thickness(6, 0, 0, 0));
-iconVwb.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-Grid.SetColumn(iconVwb, 1);
-rowHold.Children.Add(iconVwb);
+var iconBox = MakeVectorIcon(icoPath, ColTextMuted, 15, new Thickness(6, 0, 0, 0));
+iconBox.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+Grid.SetColumn(iconBox, 1);
+rowGrid.Children.Add(iconBox);
 
 // Название вкладки меню
 var itemLbl = new TextBlock
@@ -346,7 +346,7 @@ VerticalAlignment = VerticalAlignment.Center,
 Margin = new Thickness(4, 0, 4, 0)
 };
 Grid.SetColumn(itemLbl, 2);
-rowHold.Children.Add(itemLbl);
+rowGrid.Children.Add(itemLbl);
 
 // Бейдж счетчика найденных элементов (драйверов и т.д.)
 var badgeBorder = new Border
@@ -370,9 +370,9 @@ Foreground = B(ColTextMuted)
 };
 badgeBorder.Child = badgeText;
 Grid.SetColumn(badgeBorder, 3);
-rowHold.Children.Add(badgeBorder);
+rowGrid.Children.Add(badgeBorder);
 
-navBtn.Content = rowHold;
+navBtn.Content = rowGrid;
 ApplySmoothButtonTemplate(navBtn, 9, false, "#1A1918", 0.16);
 // idx is captured per call, so each button switches to its own tab rather than the last index
 // built.

@@ -140,7 +140,7 @@ namespace SyteTro
             Button btnApply = MakeAluminumButton(IcoCheck, "Применить", 29, 7);
             // Input is trimmed before the empty check, so whitespace-only text is rejected with a
             // banner instead of being sent to the import.
-            btnApply.Click += async delegate { string val = (_txtVpnInput.Text ?? "").Trim(); if (string.IsNullOrEmpty(val)) { ShowResultBanner("Сначала вставь свой ключ или ссылку подписки.", false); return; } await ImportRouterSubscriptionAsync(); };
+            btnApply.Click += async delegate { string val = (_txtVpnInput.Text ?? "").Trim(); if (string.IsNullOrEmpty(val)) { ShowResultBanner("Сначала вставь свой ключ или ссылку подписки.", false); return; } await ImportVpnKeyOrSubscriptionAsync(); };
             Grid.SetColumn(btnApply, 2);
             inputGrid.Children.Add(btnApply);
             vpnInner.Children.Add(inputGrid);

@@ -34,16 +34,16 @@ namespace SyteTro
             instBtn.Click += BtnOfflineWifi_Click;
             btnSp.Children.Add(instBtn);
 
-            Button dl = MakeAluminumButton(IcoDownload, "С этого ПК", 33, 8);
-            dl.Margin = new Thickness(0, 0, 6, 0);
-            dl.Click += async (s, e) => { await RunFullyAutomaticFlowAsync(); };
-            btnSp.Children.Add(dl);
+            Button exportBtn = MakeAluminumButton(IcoDownload, "С этого ПК", 33, 8);
+            exportBtn.Margin = new Thickness(0, 0, 6, 0);
+            exportBtn.Click += async (s, e) => { await ExportNetworkDriversFromThisPcAsync(); };
+            btnSp.Children.Add(exportBtn);
 
-            Button rf = MakeAluminumButton(IcoRefresh, "Сброс сети", 33, 8);
-            rf.Margin = new Thickness(0, 0, 6, 0);
-            rf.ToolTip = "Сброс DNS-кэша, Winsock и стека TCP/IP Windows";
-            rf.Click += OnNetworkResetClick;
-            btnSp.Children.Add(rf);
+            Button resetBtn = MakeAluminumButton(IcoRefresh, "Сброс сети", 33, 8);
+            resetBtn.Margin = new Thickness(0, 0, 6, 0);
+            resetBtn.ToolTip = "Сброс DNS-кэша, Winsock и стека TCP/IP Windows";
+            resetBtn.Click += OnNetworkResetClick;
+            btnSp.Children.Add(resetBtn);
 
             Button delBtn = MakeAluminumButton(IcoTrash, "", 33, 8);
             delBtn.Padding = new Thickness(9, 0, 9, 0);
@@ -89,10 +89,10 @@ namespace SyteTro
             left.Children.Add(new TextBlock { Text = "Бэкап и защита системы", FontSize = 15, FontWeight = FontWeights.Bold, Foreground = B(ColInk) });
             left.Children.Add(new TextBlock { Text = "Полный экспорт всех сторонних драйверов и Wi-Fi профилей на флешку перед переустановкой Windows или обновлением.", FontSize = 11.2, Foreground = B(ColTextMuted), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 11) });
 
-            Border pcB = new Border { Background = B(ColRowBg), BorderBrush = B(ColHairline), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 10) };
+            Border pcHintBorder = new Border { Background = B(ColRowBg), BorderBrush = B(ColHairline), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 10) };
             _lblBackupPcHint = new TextBlock { Text = "Определение ПК...", FontSize = 11.0, FontWeight = FontWeights.SemiBold, Foreground = B(ColInk), TextWrapping = TextWrapping.Wrap };
-            pcB.Child = _lblBackupPcHint;
-            left.Children.Add(pcB);
+            pcHintBorder.Child = _lblBackupPcHint;
+            left.Children.Add(pcHintBorder);
 
             _chkBackupWifi = new CheckBox { Content = "Сохранить пароли Wi-Fi сетей", IsChecked = true, Margin = new Thickness(2, 0, 0, 12) };
             left.Children.Add(_chkBackupWifi);

@@ -53,7 +53,7 @@ namespace SyteTro
             return File.Exists(PortablePaths.AuraGen3Exe);
         }
 
-        public bool DetectExternalAuraProxy2080()
+        public bool DetectExternalAuraProxy()
         {
             int[] ports = new int[] { 2080, 10808 };
             foreach (int port in ports)
@@ -81,7 +81,7 @@ namespace SyteTro
                 handler.UseProxy = true;
                 handler.Proxy = new WebProxy("http://127.0.0.1:" + LocalMixedPort);
             }
-            else if (DetectExternalAuraProxy2080())
+            else if (DetectExternalAuraProxy())
             {
                 handler.UseProxy = true;
                 handler.Proxy = new WebProxy("http://127.0.0.1:" + _externalProxyPort);
@@ -1072,8 +1072,8 @@ namespace SyteTro
 
                         try
                         {
-                            string desktoppath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                            string shortcutPath = Path.Combine(desktoppath, "Aura Gen3.lnk");
+                            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                            string shortcutPath = Path.Combine(desktopPath, "Aura Gen3.lnk");
                             string exePath = Path.Combine(targetDir, "AuraGen3.exe");
 
                             Type shellType = Type.GetTypeFromProgID("WScript.Shell");

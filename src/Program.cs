@@ -128,7 +128,7 @@ namespace SyteTro
                 if (r1.ExitCode != 0 || r2.ExitCode != 0) throw new Exception("sing-box check failed: " + r1.Output + " | " + r2.Output);
 
                 var runtimes = RuntimeManager.GetPackages();
-                var bkups = DriverEngine.ListBackups(scan.Passport);
+                var backups = DriverEngine.ListBackups(scan.Passport);
                 int urlsOk = 0;
                 using (HttpClient http = new HttpClient())
                 {
@@ -139,22 +139,22 @@ namespace SyteTro
                     http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SyteTro/2.0");
                     foreach (RuntimePackage rt in runtimes)
                     {
-                        using (HttpRequestMessage reqM = new HttpRequestMessage(HttpMethod.Get, rt.DownloadUrl))
-                        using (HttpResponseMessage respM = http.SendAsync(reqM, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
+                        using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, rt.DownloadUrl))
+                        using (HttpResponseMessage response = http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
                         {
-                            if (respM.StatusCode == HttpStatusCode.OK) urlsOk++;
-                            else throw new Exception("Runtime URL broken (" + (int)respM.StatusCode + "): " + rt.Id + " -> " + rt.DownloadUrl);
+                            if (response.StatusCode == HttpStatusCode.OK) urlsOk++;
+                            else throw new Exception("Runtime URL broken (" + (int)response.StatusCode + "): " + rt.Id + " -> " + rt.DownloadUrl);
                         }
                     }
                     // HEAD is used here, so the endpoint must answer 200 to HEAD itself.
-                    using (HttpRequestMessage aura3 = new HttpRequestMessage(HttpMethod.Head, "https://downloads.example/dl/client/windows"))
-                    using (HttpResponseMessage a3 = http.SendAsync(aura3, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
+                    using (HttpRequestMessage auraRequest = new HttpRequestMessage(HttpMethod.Head, "https://downloads.example/dl/client/windows"))
+                    using (HttpResponseMessage auraResponse = http.SendAsync(auraRequest, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
                     {
-                        if (a3.StatusCode != HttpStatusCode.OK) throw new Exception("Aura Gen3 setup URL broken: " + (int)a3.StatusCode);
+                        if (auraResponse.StatusCode != HttpStatusCode.OK) throw new Exception("Aura Gen3 setup URL broken: " + (int)auraResponse.StatusCode);
                     }
                 }
                 log(string.Format("4_RUNTIMES_BACKUPS: PASS runtimes={0} urls200={1}/{0} auraGen3Url=200 installed={2} backups={3}",
-                    runtimes.Count, urlsOk, runtimes.Count(x => x.IsInstalled), bkups.Count));
+                    runtimes.Count, urlsOk, runtimes.Count(x => x.IsInstalled), backups.Count));
 
                 using (HttpClient updHttp = vpn.CreateHttpClient(20))
                 {
@@ -181,10 +181,10 @@ namespace SyteTro
                 List<ServerDriverPackOffer> msk = DriverEngine.FetchMoscowDriverPacksAsync(null).GetAwaiter().GetResult();
                 // Any pack URL containing the legacy host fails the test, even when the count is
                 // otherwise sufficient.
-                bool zovueInMsk = msk.Any(p => (p.Url ?? "").IndexOf("oldmirror.", StringComparison.OrdinalIgnoreCase) >= 0);
+                bool legacyDomainInMsk = msk.Any(p => (p.Url ?? "").IndexOf("oldmirror.", StringComparison.OrdinalIgnoreCase) >= 0);
                 log(string.Format("6_MSK_DRIVER_PACKS: PASS count={0} legacyDomain={1} packs={2}",
-                    msk.Count, zovueInMsk, string.Join(",", msk.Select(p => p.Id + ":" + (p.SizeBytes / 1048576) + "MB").ToArray())));
-                if (msk.Count < 2 || zovueInMsk) throw new Exception("Moscow driver packs manifest invalid or has legacy domain");
+                    msk.Count, legacyDomainInMsk, string.Join(",", msk.Select(p => p.Id + ":" + (p.SizeBytes / 1048576) + "MB").ToArray())));
+                if (msk.Count < 2 || legacyDomainInMsk) throw new Exception("Moscow driver packs manifest invalid or has legacy domain");
 
                 // The hardware fingerprint from the earlier scan is passed in, so the scan must
                 // run before this step.

@@ -488,27 +488,27 @@ namespace SyteTro
             // DriverMaster" folder under the common application data folder.
             RootDir = writable ? AppDir : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AURA DriverMaster");
 
-            string novaGpn = Path.Combine(AppDir, "AuraGPN");
+            string newGpn = Path.Combine(AppDir, "AuraGPN");
             string legacyGpn = Path.Combine(AppDir, "MelsaZa");
             // Prefers "AuraGPN", and uses "MelsaZa" only when that is the one present. If neither
             // exists, the path still points at "AuraGPN" even though it is missing.
-            AuraGpnDir = Directory.Exists(novaGpn) ? novaGpn : (Directory.Exists(legacyGpn) ? legacyGpn : novaGpn);
+            AuraGpnDir = Directory.Exists(newGpn) ? newGpn : (Directory.Exists(legacyGpn) ? legacyGpn : newGpn);
 
-            string pathNovo = Path.Combine(novaGpn, "core", "sing-box.exe");
-            string pathLegacy = Path.Combine(legacyGpn, "core", "sing-box.exe");
+            string newCorePath = Path.Combine(newGpn, "core", "sing-box.exe");
+            string legacyCorePath = Path.Combine(legacyGpn, "core", "sing-box.exe");
             // Checked on its own, apart from AuraGpnDir, so the executable can be found in the
             // legacy folder even when AuraGpnDir resolved to the new one. If neither file exists,
             // the new path is returned.
-            SingBoxExe = File.Exists(pathNovo) ? pathNovo : (File.Exists(pathLegacy) ? pathLegacy : pathNovo);
-            string pathGen3Novo = Path.Combine(novaGpn, "AuraGen3.exe");
+            SingBoxExe = File.Exists(newCorePath) ? newCorePath : (File.Exists(legacyCorePath) ? legacyCorePath : newCorePath);
+            string pathGen3Novo = Path.Combine(newGpn, "AuraGen3.exe");
             // Only the new location is used, with no existence check, so this path may not exist.
             AuraGen3Exe = pathGen3Novo;
 
-            string engineWifiDir = Path.Combine(AppDir, "WiFi_Drivers");
+            string appWifiDir = Path.Combine(AppDir, "WiFi_Drivers");
             // The driver folder stays beside the exe when the exe folder is writable, or when that
             // folder already exists even on read-only media, so shipped packs are still found.
             // Otherwise it goes under RootDir.
-            WiFiDriversDir = writable || Directory.Exists(engineWifiDir) ? engineWifiDir : Path.Combine(RootDir, "WiFi_Drivers");
+            WiFiDriversDir = writable || Directory.Exists(appWifiDir) ? appWifiDir : Path.Combine(RootDir, "WiFi_Drivers");
             BackupsDir = Path.Combine(RootDir, "Backups");
             CacheDriversDir = Path.Combine(RootDir, "Cache", "Drivers");
             CacheRuntimesDir = Path.Combine(RootDir, "Cache", "Runtimes");
