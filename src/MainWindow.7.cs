@@ -260,7 +260,7 @@ namespace SyteTro
 
         #endregion
 
-        #region Run Update All
+        #region Transfer progress
 
         /// <summary>
         /// Called from download threads, so all UI work is marshalled with BeginInvoke; a
@@ -337,8 +337,6 @@ namespace SyteTro
                 Grid.SetColumn(left, 1);
                 g.Children.Add(left);
 
-                // Copied to a local so each button's handler keeps its own runtime entry.
-                var rtn = r;
                 Button act;
                 if (!r.IsInstalled)
                 {
@@ -352,7 +350,7 @@ namespace SyteTro
                 }
                 // Installed entries still get a clickable button, and it runs the same install
                 // call as the missing ones.
-                act.Tag = rtn;
+                act.Tag = r;
                 act.Click += BtnInstallRuntime_Click;
                 Grid.SetColumn(act, 2);
                 g.Children.Add(act);

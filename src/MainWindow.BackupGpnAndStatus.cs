@@ -78,33 +78,31 @@ namespace SyteTro
                 _backupListPanel.Children.Add(new TextBlock { Text = "Бэкапов пока нет — нажмите «Снять полный бэкап».", Foreground = B(ColTextDim), FontSize = 11.5, Margin = new Thickness(6, 8, 6, 8), TextWrapping = TextWrapping.Wrap });
                 return;
             }
-            foreach (BackupRecord rec in _backups)
+            foreach (BackupRecord record in _backups)
             {
-                // Copied to a local so each row's buttons keep their own record.
-                BackupRecord cap = rec;
-                Border row = new Border { Background = B(cap.MatchesCurrentPc ? ColWhite : ColRowBg), BorderBrush = B(cap.MatchesCurrentPc ? ColBronzeLine : ColHairline), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(9), Padding = new Thickness(10, 7, 9, 7), Margin = new Thickness(0, 0, 0, 6) };
+                Border row = new Border { Background = B(record.MatchesCurrentPc ? ColWhite : ColRowBg), BorderBrush = B(record.MatchesCurrentPc ? ColBronzeLine : ColHairline), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(9), Padding = new Thickness(10, 7, 9, 7), Margin = new Thickness(0, 0, 0, 6) };
                 Grid g = new Grid();
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 StackPanel left = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
-                string title = ((cap.Manufacturer ?? "") + " " + (cap.Model ?? "")).Trim();
-                left.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(title) ? cap.FolderName : title, FontSize = 11.8, FontWeight = FontWeights.SemiBold, Foreground = B(ColInk), TextTrimming = TextTrimming.CharacterEllipsis });
-                left.Children.Add(new TextBlock { Text = $"{cap.CreatedAt} · {cap.InfCount} драйв. · {cap.WifiProfileCount} Wi-Fi · {cap.TotalBytes/1024.0/1024.0:0.0} МБ" + (cap.MatchesCurrentPc ? " · этот ПК" : ""), FontSize = 10.2, Foreground = B(ColTextMuted), TextTrimming = TextTrimming.CharacterEllipsis });
+                string title = ((record.Manufacturer ?? "") + " " + (record.Model ?? "")).Trim();
+                left.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(title) ? record.FolderName : title, FontSize = 11.8, FontWeight = FontWeights.SemiBold, Foreground = B(ColInk), TextTrimming = TextTrimming.CharacterEllipsis });
+                left.Children.Add(new TextBlock { Text = $"{record.CreatedAt} · {record.InfCount} драйв. · {record.WifiProfileCount} Wi-Fi · {record.TotalBytes/1024.0/1024.0:0.0} МБ" + (record.MatchesCurrentPc ? " · этот ПК" : ""), FontSize = 10.2, Foreground = B(ColTextMuted), TextTrimming = TextTrimming.CharacterEllipsis });
                 g.Children.Add(left);
                 StackPanel right = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 Button open = MakeAluminumButton(IcoFolder, "", 26, 7);
                 open.ToolTip = "Открыть папку бэкапа";
                 open.Margin = new Thickness(0, 0, 5, 0);
-                open.Click += (s, e) => BackupOpenFolder_Click(cap);
+                open.Click += (s, e) => BackupOpenFolder_Click(record);
                 right.Children.Add(open);
                 Button restore = MakeGraphiteButton(IcoRefresh, "Восстановить", 26, 7, out TextBlock _);
                 restore.Margin = new Thickness(0, 0, 5, 0);
-                restore.Click += (s, e) => BackupRestoreThis_Click(cap);
+                restore.Click += (s, e) => BackupRestoreThis_Click(record);
                 right.Children.Add(restore);
                 Button del = MakeAluminumButton(IcoTrash, "", 26, 7);
                 del.ToolTip = "Удалить бэкап";
                 del.Foreground = B(ColLedRed);
-                del.Click += (s, e) => BackupDeleteThis_Click(cap);
+                del.Click += (s, e) => BackupDeleteThis_Click(record);
                 right.Children.Add(del);
                 Grid.SetColumn(right, 1);
                 g.Children.Add(right);

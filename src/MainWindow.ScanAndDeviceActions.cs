@@ -134,7 +134,7 @@ public partial class MainWindow : System.Windows.Window
         {
             if (http != null)
             {
-                ((System.IDisposable)http).Dispose();
+                http.Dispose();
             }
         }
     }
@@ -143,7 +143,7 @@ public partial class MainWindow : System.Windows.Window
     {
         SetBusy(true, "Турбо-сканирование оборудования ПК (параллельный WMI + PCI/USB ID)...");
         // The hardware scan runs on a worker thread so the window stays responsive.
-        _scan = await System.Threading.Tasks.Task.Run(new System.Func<HardwareScanResult>(ScanHardwareOnly));
+        _scan = await System.Threading.Tasks.Task.Run(ScanHardwareOnly);
         // Offline matching runs only when an offline pack was loaded.
         if (_wifiInfs.Count > 0)
         {
@@ -167,7 +167,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 if (httpSearch != null)
                 {
-                    ((System.IDisposable)httpSearch).Dispose();
+                    httpSearch.Dispose();
                 }
             }
 
@@ -207,7 +207,7 @@ public partial class MainWindow : System.Windows.Window
         {
             if (http != null)
             {
-                ((System.IDisposable)http).Dispose();
+                http.Dispose();
             }
         }
 
@@ -228,7 +228,7 @@ public partial class MainWindow : System.Windows.Window
         SetBusy(true, "Сброс контроллера: " + dev.Name + "...");
         CommandResult result = await DriverEngine.RestartDeviceAsync(dev.DeviceId, dev.Name, AppendLog);
         await RunFullScanAsync(checkOnlineWhql: false);
-        string text = ((!result.Success) ? ("«" + dev.Name + "» (Код " + dev.ErrorCode + "): требуется перезагрузка ПК или обновление BIOS.") : ("Контроллер «" + dev.Name + "» перезапущен."));
+        string text = !result.Success ? "«" + dev.Name + "» (Код " + dev.ErrorCode + "): требуется перезагрузка ПК или обновление BIOS." : "Контроллер «" + dev.Name + "» перезапущен.";
         ShowResultBanner(text, !result.Success);
     }
 }

@@ -27,7 +27,7 @@ private Border BuildTopTitleBar()
 var header = new Border
 {
 Background = _brushedHeader,
-BorderBrush = (Brush)MakeChromeHorizontalStrip(),
+BorderBrush = MakeChromeHorizontalStrip(),
 BorderThickness = new Thickness(0, 0, 0, 1.5),
 Padding = new Thickness(14, 0, 10, 0)
 };

@@ -26,18 +26,16 @@ namespace SyteTro
                 Columns = 3,
                 Margin = new Thickness(-4, 0, -4, 6)
             };
-            // Tiles whose subtitle never changes share this throwaway out target; only the
-            // DriverStore and cache tiles keep their subtitle blocks for later updates.
-            TextBlock dummySub;
-            FrameworkElement t1 = MakeToolTile(IcoVolume, "Починить звук", "Перезапуск Audiosrv + PnP", out dummySub, () => OnFixNoSoundClick(null, null));
+            // Only the DriverStore and cache tiles keep their subtitle blocks for later updates.
+            FrameworkElement t1 = MakeToolTile(IcoVolume, "Починить звук", "Перезапуск Audiosrv + PnP", out _, () => OnFixNoSoundClick(null, null));
             t1.Margin = new Thickness(4, 0, 4, 7);
             toolsGrid.Children.Add(t1);
 
-            FrameworkElement t2 = MakeToolTile(IcoWifi, "Сбой сети", "Сброс DNS, Winsock, TCP/IP", out dummySub, () => OnFixNetworkClick(null, null));
+            FrameworkElement t2 = MakeToolTile(IcoWifi, "Сбой сети", "Сброс DNS, Winsock, TCP/IP", out _, () => OnFixNetworkClick(null, null));
             t2.Margin = new Thickness(4, 0, 4, 7);
             toolsGrid.Children.Add(t2);
 
-            FrameworkElement t3 = MakeToolTile(IcoWrench, "Ошибки устройств", "Сброс Код 10 / 22 / 43", out dummySub, () => OnFixAllIssuesClick(null, null));
+            FrameworkElement t3 = MakeToolTile(IcoWrench, "Ошибки устройств", "Сброс Код 10 / 22 / 43", out _, () => OnFixAllIssuesClick(null, null));
             t3.Margin = new Thickness(4, 0, 4, 7);
             toolsGrid.Children.Add(t3);
 
@@ -49,7 +47,7 @@ namespace SyteTro
             t4.Margin = new Thickness(4, 0, 4, 0);
             toolsGrid.Children.Add(t4);
 
-            FrameworkElement t5 = MakeToolTile(IcoShield, "Проверка Windows", "DISM /CheckHealth + PnP", out dummySub, () => OnSfcDismClick(null, null));
+            FrameworkElement t5 = MakeToolTile(IcoShield, "Проверка Windows", "DISM /CheckHealth + PnP", out _, () => OnSfcDismClick(null, null));
             t5.Margin = new Thickness(4, 0, 4, 0);
             toolsGrid.Children.Add(t5);
 

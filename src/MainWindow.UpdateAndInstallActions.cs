@@ -25,7 +25,7 @@ namespace SyteTro
             {
                 SetBusy(true, "Авто-бэкап драйверов перед пакетным обновлением...");
                 // The backup runs before the update so the drivers being replaced are captured.
-                await DriverEngine.CreateDriverBackupAsync(_scan!.Passport, false, AppendLog);
+                await DriverEngine.CreateDriverBackupAsync(_scan.Passport, false, AppendLog);
                 RefreshBackupsUi();
             }
 
@@ -36,7 +36,7 @@ namespace SyteTro
             using (var client = _vpn.CreateHttpClient(300))
             {
                 summary = await DriverEngine.UpdateAllDriversAsync(
-                    new HardwareScanResult { Passport = _scan!.Passport, Devices = _scan.Devices.Where(d => !IsDeviceIgnored(d)).ToList() },
+                    new HardwareScanResult { Passport = _scan.Passport, Devices = _scan.Devices.Where(d => !IsDeviceIgnored(d)).ToList() },
                     _wifiInfs,
                     client,
                     _profile.AutoRestorePoint,
@@ -109,7 +109,7 @@ namespace SyteTro
             ShowResultBanner($"Библиотеки установлены: {installed} из {missing.Count}.", installed == 0);
         }
 
-        private async void BtnInstallRuntime_Click(object? sender, RoutedEventArgs e)
+        private async void BtnInstallRuntime_Click(object sender, RoutedEventArgs e)
         {
             if (sender is not Button b || b.Tag is not RuntimePackage cap || _isBusyNow) return;
             SetBusy(true, $"Установка: {cap.Name}...");

@@ -28,8 +28,7 @@ namespace SyteTro
 
             StackPanel btnSp = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
 
-            TextBlock tInst;
-            Button instBtn = MakeBronzeObsidianButton(IcoWifi, "Установить Wi-Fi", 33, 8, out tInst);
+            Button instBtn = MakeBronzeObsidianButton(IcoWifi, "Установить Wi-Fi", 33, 8, out _);
             instBtn.Margin = new Thickness(0, 0, 6, 0);
             instBtn.Click += BtnOfflineWifi_Click;
             btnSp.Children.Add(instBtn);
@@ -97,8 +96,7 @@ namespace SyteTro
             _chkBackupWifi = new CheckBox { Content = "Сохранить пароли Wi-Fi сетей", IsChecked = true, Margin = new Thickness(2, 0, 0, 12) };
             left.Children.Add(_chkBackupWifi);
 
-            TextBlock tBack;
-            Button backBtn = MakeBronzeObsidianButton(IcoDownload, "Снять полный бэкап", 36, 9, out tBack);
+            Button backBtn = MakeBronzeObsidianButton(IcoDownload, "Снять полный бэкап", 36, 9, out _);
             backBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
             backBtn.Margin = new Thickness(0, 0, 0, 8);
             backBtn.Click += OnCreateBackupClick;

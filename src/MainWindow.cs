@@ -477,8 +477,8 @@ namespace SyteTro {
                 _tabPanels[i].Visibility = i == idx ? Visibility.Visible : Visibility.Collapsed;
             for (int i = 0; i < _navItems.Count; i++) {
                 bool active = i == idx;
-                _navItems[i].Background = active ? (Brush)B(ColWhite) : Brushes.Transparent;
-                _navItems[i].BorderBrush = active ? (Brush)B(ColBorder) : Brushes.Transparent;
+                _navItems[i].Background = active ? B(ColWhite) : Brushes.Transparent;
+                _navItems[i].BorderBrush = active ? B(ColBorder) : Brushes.Transparent;
                 if (i < _navActiveBars.Count) _navActiveBars[i].Visibility = active ? Visibility.Visible : Visibility.Collapsed;
             }
         }

@@ -74,7 +74,7 @@ namespace SyteTro
 
         public HttpClient CreateHttpClient(int timeoutSeconds = 25)
         {
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288);
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             var handler = new HttpClientHandler();
             if (this.IsConnected)
             {
@@ -181,7 +181,7 @@ namespace SyteTro
 
             try
             {
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288);
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
                 // 2. Если есть явная пользовательская подписка из профиля — импортируем её без ограничений zovue
                 if (profile != null && !string.IsNullOrWhiteSpace(profile.AuraSubscriptionUrl) && profile.AuraSubscriptionUrl.IndexOf("zovue.", StringComparison.OrdinalIgnoreCase) < 0)
@@ -282,7 +282,7 @@ namespace SyteTro
             if (text.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || text.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 if (onLog != null) onLog("Обновление узлов MideTec...");
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288);
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
                 var http = new HttpClient();
                 try
                 {
@@ -1103,7 +1103,7 @@ namespace SyteTro
                 if (!File.Exists(setupPath) || new FileInfo(setupPath).Length < 1024 * 1024)
                 {
                     if (onLog != null) onLog("Загрузка официального установщика Aura Gen3 (vendor.example)...");
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288);
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
                     string tmpExe = setupPath + ".part";
                     using (var http = new HttpClient())

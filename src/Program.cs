@@ -24,10 +24,9 @@ namespace SyteTro
         [STAThread]
         public static int Main(string[] args)
         {
-            // The numeric protocol value is cast directly because the named member may not exist
-            // on this framework; if the assignment throws, TLS 1.2 alone is set so HTTPS calls
-            // still negotiate.
-            try { System.Net.ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; } catch { System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
+            // TLS 1.2 and 1.3; if the assignment throws, TLS 1.2 alone is set so HTTPS calls still
+            // negotiate.
+            try { System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; } catch { System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
 
             // Paths must be initialised before any use of LogsDir, both in the crash handler and
             // in the self-test report.

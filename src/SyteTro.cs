@@ -500,9 +500,8 @@ namespace SyteTro
             // legacy folder even when AuraGpnDir resolved to the new one. If neither file exists,
             // the new path is returned.
             SingBoxExe = File.Exists(newCorePath) ? newCorePath : (File.Exists(legacyCorePath) ? legacyCorePath : newCorePath);
-            string pathGen3Novo = Path.Combine(newGpn, "AuraGen3.exe");
             // Only the new location is used, with no existence check, so this path may not exist.
-            AuraGen3Exe = pathGen3Novo;
+            AuraGen3Exe = Path.Combine(newGpn, "AuraGen3.exe");
 
             string appWifiDir = Path.Combine(AppDir, "WiFi_Drivers");
             // The driver folder stays beside the exe when the exe folder is writable, or when that
