@@ -69,7 +69,7 @@ namespace SyteTro
             }
         }
 
-        private async void OnSfcDismClick(object sender, RoutedEventArgs e)
+        private async void OnDismCheckClick(object sender, RoutedEventArgs e)
         {
             if (!_isBusyNow)
             {

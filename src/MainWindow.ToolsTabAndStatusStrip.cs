@@ -47,7 +47,7 @@ namespace SyteTro
             t4.Margin = new Thickness(4, 0, 4, 0);
             toolsGrid.Children.Add(t4);
 
-            FrameworkElement t5 = MakeToolTile(IcoShield, "Проверка Windows", "DISM /CheckHealth + PnP", out _, () => OnSfcDismClick(null, null));
+            FrameworkElement t5 = MakeToolTile(IcoShield, "Проверка Windows", "DISM /CheckHealth + PnP", out _, () => OnDismCheckClick(null, null));
             t5.Margin = new Thickness(4, 0, 4, 0);
             toolsGrid.Children.Add(t5);
 
